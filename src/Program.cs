@@ -28,7 +28,7 @@ namespace PribeLio
 
     public static class Engine
     {
-        public const string ManifestSha256 = "56a823dee56e899b9b127a062c835c0acda78a53eeba4e36d0a98e0eb81e449c";
+        public const string ManifestSha256 = "d1698400ad40e8c7a994f6823e68388c7990b3b560e88ebc9da1a934327c7da1";
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static readonly string[] Names = new string[] { "data.vis", "scenes/scene.vs003", "scenes/scene.vs008", "lua/chapter_1_dialogue_structure.lua", "lua/chapter_2_dialogue_structure.lua", "lua/chapter_3_dialogue_structure.lua", "lua/chapter_4_dialogue_structure.lua", "lua/chapter_5_dialogue_structure.lua", "lua/chapter_6_dialogue_structure.lua", "lua/chapter_7_dialogue_structure.lua", "lua/chapter_8_dialogue_structure.lua" };
         static readonly Regex HashPattern = new Regex("^[0-9a-f]{64}$");
@@ -62,7 +62,7 @@ namespace PribeLio
             if (ResourceHash("manifest.json") != ManifestSha256) throw new Refusal("내장 패치 명세 해시가 다릅니다.");
             Manifest m;
             using (StreamReader r = new StreamReader(Resource("manifest.json"), Encoding.UTF8, true)) m = Json.Deserialize<Manifest>(r.ReadToEnd());
-            if (m == null || m.schema_version != 1 || m.game != "Memoria" || m.creator != "MELNONEX" || m.version != "1.0" || m.app_id != 243200 || m.build_id != 1456990 || m.native_sha256 != "5a9870924b61041dac45608dc557ba0dbf383784210a12f702101af06cc8c16f" || m.files == null || m.files.Count != 11) throw new Refusal("지원하지 않는 패치 명세입니다.");
+            if (m == null || m.schema_version != 1 || m.game != "Memoria" || m.creator != "MELNONEX" || m.version != "1.0" || m.app_id != 243200 || m.build_id != 1456990 || m.native_sha256 != "2f2904126fcd65564bffb3530dff777b693582e28e249a3ea90e388f0a114a1e" || m.files == null || m.files.Count != 11) throw new Refusal("지원하지 않는 패치 명세입니다.");
             // Entry i must name Names[i] and resource "Patch" plus i+1 in three digits, e.g. i = 0
             // gives "Patch001".
             for (int i = 0; i < 11; i++) { PatchFile f = m.files[i]; if (f == null || f.path != Names[i] || f.delta_resource != "Patch" + (i + 1).ToString("000") || f.source_bytes < 0 || f.target_bytes < 0 || f.delta_bytes < 0 || !ValidHash(f.source_sha256) || !ValidHash(f.target_sha256) || !ValidHash(f.delta_sha256)) throw new Refusal("패치 파일 명세가 잘못되었습니다."); }

@@ -22,7 +22,7 @@ public class EngineTests : IDisposable
     }
     public void Dispose() { Directory.Delete(dir, true); }
 
-    string Backup { get { return Path.Combine(game, "MELNONEX-Memoria-KO-Backup"); } }
+    string State { get { return Path.Combine(game, "MELNONEX-Memoria-KO-Backup", "1.0"); } }
     Result Main(string action)
     {
         string result = Path.Combine(dir, "result.json");
@@ -40,7 +40,7 @@ public class EngineTests : IDisposable
     {
         Assert.Equal("INSTALL_PASS", Main("install").status);
         AllPatched(true);
-        Assert.True(File.Exists(Path.Combine(Backup, "1.0", "backup-manifest.json")));
+        Assert.True(File.Exists(Path.Combine(State, "backup-manifest.json")));
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class EngineTests : IDisposable
     public void MixedStateWithBackupInstallsAllEleven()
     {
         Engine.Run("install", game);
-        foreach (PatchFile f in m.files.Take(3)) File.Copy(Path.Combine(Backup, "1.0", "originals", f.path), Path.Combine(game, f.path), true);
+        foreach (PatchFile f in m.files.Take(3)) File.Copy(Path.Combine(State, "originals", f.path), Path.Combine(game, f.path), true);
         Assert.Equal("KNOWN_MIXED", Engine.Run("inspect", game).status);
         Assert.Equal("INSTALL_PASS", Engine.Run("install", game).status);
         AllPatched(true);
@@ -87,7 +87,7 @@ public class EngineTests : IDisposable
     public void PatchedWithoutBackupIsNotInstalledOver()
     {
         Engine.Run("install", game);
-        Directory.Delete(Backup, true);
+        Directory.Delete(State, true);
         Assert.Equal("ALREADY_PRESENT_NO_PUBLIC_BACKUP", Engine.Run("inspect", game).status);
         Refused("install", "ALREADY_PRESENT_NO_PUBLIC_BACKUP");
     }
@@ -105,8 +105,8 @@ public class EngineTests : IDisposable
     [Fact]
     public void LeftoverLockIsRefused()
     {
-        Directory.CreateDirectory(Path.Combine(Backup, "1.0"));
-        File.WriteAllText(Path.Combine(Backup, "1.0", "operation.lock"), "1");
+        Directory.CreateDirectory(State);
+        File.WriteAllText(Path.Combine(State, "operation.lock"), "1");
         Refused("install", "OPERATION_LOCK_PRESENT");
         AllPatched(false);
     }

@@ -276,17 +276,17 @@ namespace PribeLio
             RefuseRunning(); if (!backup && !source) throw new Refusal("ALREADY_PRESENT_NO_PUBLIC_BACKUP: 이미 적용된 파일이 있으나 이 설치기의 검증된 원본 백업이 없습니다. 기존 패치의 원복 기능으로 원본을 복구한 뒤 사용해 주세요.");
             if (action == "restore" && !backup) throw new Refusal("이 설치기의 원본 백업이 없습니다.");
             Directory.CreateDirectory(state); string lockPath = Path.Combine(state, "operation.lock"); NoLinks(lockPath);
-            FileStream backupLock;
+            FileStream operationLock;
             // CreateNew makes the lock exclusive. A leftover lock from an earlier run blocks this
             // one rather than being taken over.
-            try { backupLock = new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None); } catch (IOException) { throw new Refusal("OPERATION_LOCK_PRESENT: 이전 작업 기록을 먼저 확인해 주세요."); }
-            bool preserveBackup = false;
+            try { operationLock = new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None); } catch (IOException) { throw new Refusal("OPERATION_LOCK_PRESENT: 이전 작업 기록을 먼저 확인해 주세요."); }
+            bool rollbackFailed = false;
             List<string> temps = new List<string>(); List<int> replaced = new List<int>();
-            string txId = Guid.NewGuid().ToString("N"), tx = Path.Combine(state, "transaction-" + txId), before = Path.Combine(tx, "journal.json");
-            List<string> firstPrepared = new List<string>(), assignedBefore = new List<string>();
+            string txId = Guid.NewGuid().ToString("N"), tx = Path.Combine(state, "transaction-" + txId), journal = Path.Combine(tx, "journal.json");
+            List<string> prepared = new List<string>(), beforeCopies = new List<string>();
             try
             {
-                byte[] pid = Encoding.ASCII.GetBytes(System.Diagnostics.Process.GetCurrentProcess().Id.ToString()); backupLock.Write(pid, 0, pid.Length); backupLock.Flush(true);
+                byte[] pid = Encoding.ASCII.GetBytes(System.Diagnostics.Process.GetCurrentProcess().Id.ToString()); operationLock.Write(pid, 0, pid.Length); operationLock.Flush(true);
                 if (!backup)
                 {
                     Dictionary<string, string> hashes = new Dictionary<string, string>();
@@ -308,18 +308,18 @@ namespace PribeLio
                     // A copy of each live file, whether source or target, is kept for rollback.
                     // Its expected hash comes from the state read at start.
                     Copy(o, b, cur[f.path], new FileInfo(o).Length);
-                    assignedBefore.Add(b);
+                    beforeCopies.Add(b);
                     // The temp file sits beside its target so File.Replace stays on one volume.
                     // txId keeps concurrent leftovers apart.
                     string t = Path.Combine(Path.GetDirectoryName(o), ".melnonex-memoria-" + txId + "-" + Path.GetFileName(o) + ".tmp");
-                    temps.Add(t); firstPrepared.Add(t);
+                    temps.Add(t); prepared.Add(t);
                     // Install always builds from the backed-up original, never the live file, so a
                     // mixed state patches correctly.
                     if (action == "install") ApplyDelta(f, original, t); else Copy(original, t, f.source_sha256, f.source_bytes);
                 }
                 // The journal is written before any game file changes, so an interruption leaves a
                 // record of the prepared outputs.
-                WriteJson(before, new { stage = "PREPARED", action, root, before = cur, outputs = firstPrepared, indexes = replaced });
+                WriteJson(journal, new { stage = "PREPARED", action, root, before = cur, outputs = prepared, indexes = replaced });
                 RefuseRunning();
                 // Everything is rechecked right before swapping. The game must not have started,
                 // and no guarded or patched file may have changed since the first read.
@@ -329,12 +329,12 @@ namespace PribeLio
                     string o = At(root, m.files[i].path);
                     // replaced and the journal are updated after each single swap, so rollback and
                     // the record both know exactly which files changed.
-                    NoLinks(firstPrepared[i]); File.Replace(firstPrepared[i], o, null); replaced.Add(i);
-                    WriteJson(before, new { stage = "APPLYING", action, root, before = cur, outputs = firstPrepared, indexes = replaced });
+                    NoLinks(prepared[i]); File.Replace(prepared[i], o, null); replaced.Add(i);
+                    WriteJson(journal, new { stage = "APPLYING", action, root, before = cur, outputs = prepared, indexes = replaced });
                 }
                 foreach (PatchFile f in m.files) Check(At(root, f.path), action == "install" ? f.target_sha256 : f.source_sha256, action == "install" ? f.target_bytes : f.source_bytes);
                 if (!Same(guard, Guards(root, m))) throw new Refusal("보존 대상 파일이 작업 중 변경되었습니다.");
-                WriteJson(before, new { stage = "COMMITTED", action, root, indexes = replaced });
+                WriteJson(journal, new { stage = "COMMITTED", action, root, indexes = replaced });
                 WriteJson(Path.Combine(state, "last-operation.json"), new { result = "PASS", action, transaction = txId, guards = guard });
                 r.current = Current(root, m); r.status = action == "install" ? "INSTALL_PASS" : "RESTORE_PASS";
                 r.message = action == "install" ? "한글패치 파일 11개를 적용했습니다. 실제 화면 검수 완료를 뜻하지 않습니다." : "원본 파일 11개를 복구했습니다. 설정과 세이브는 유지했습니다.";
@@ -345,24 +345,24 @@ namespace PribeLio
                 List<string> problems = new List<string>();
                 // Rollback runs newest-first over the files actually swapped, from the tx/before
                 // copies. A failure on one file is recorded and the rest are still attempted.
-                for (int p = replaced.Count - 1; p >= 0; p--) { int i = replaced[p]; string o = At(root, m.files[i].path), b = assignedBefore[i], rollback = Path.Combine(Path.GetDirectoryName(o), ".melnonex-memoria-" + txId + "-rollback-" + Path.GetFileName(o) + ".tmp"); temps.Add(rollback); try { Copy(b, rollback, cur[m.files[i].path], new FileInfo(b).Length); File.Replace(rollback, o, null); Check(o, cur[m.files[i].path], new FileInfo(b).Length); } catch (Exception rollbackError) { problems.Add(m.files[i].path + ": " + rollbackError.Message); } }
+                for (int p = replaced.Count - 1; p >= 0; p--) { int i = replaced[p]; string o = At(root, m.files[i].path), b = beforeCopies[i], rollback = Path.Combine(Path.GetDirectoryName(o), ".melnonex-memoria-" + txId + "-rollback-" + Path.GetFileName(o) + ".tmp"); temps.Add(rollback); try { Copy(b, rollback, cur[m.files[i].path], new FileInfo(b).Length); File.Replace(rollback, o, null); Check(o, cur[m.files[i].path], new FileInfo(b).Length); } catch (Exception rollbackError) { problems.Add(m.files[i].path + ": " + rollbackError.Message); } }
                 // The whole-state comparison runs only when every file rolled back without error.
                 if (problems.Count == 0) try { if (!Same(cur, Current(root, m))) problems.Add("교체 전 전체 파일 상태와 다릅니다."); } catch (Exception verifyError) { problems.Add(verifyError.Message); }
                 // When rollback is incomplete, the lock file is kept so the next run stops at
                 // OPERATION_LOCK_PRESENT.
-                preserveBackup = problems.Count != 0;
+                rollbackFailed = problems.Count != 0;
                 // The tx folder may not exist yet if the failure came before preparation.
                 Directory.CreateDirectory(tx);
-                WriteJson(before, new { stage = preserveBackup ? "ROLLBACK_FAILED" : "ROLLED_BACK", action, error = e.Message, problems, before = cur, indexes = replaced });
-                throw new Refusal((preserveBackup ? "ROLLBACK_FAILED: 백업·잠금·작업 기록을 보존했습니다. " : "ALL_ELEVEN_ROLLED_BACK: 교체 전 파일 상태로 복구했습니다. ") + e.Message);
+                WriteJson(journal, new { stage = rollbackFailed ? "ROLLBACK_FAILED" : "ROLLED_BACK", action, error = e.Message, problems, before = cur, indexes = replaced });
+                throw new Refusal((rollbackFailed ? "ROLLBACK_FAILED: 백업·잠금·작업 기록을 보존했습니다. " : "ALL_ELEVEN_ROLLED_BACK: 교체 전 파일 상태로 복구했습니다. ") + e.Message);
             }
             finally
             {
-                backupLock.Dispose();
+                operationLock.Dispose();
                 // Cleanup is best-effort. Swapped temps no longer exist, so only unused or
                 // rollback temps are deleted.
                 foreach (string t in temps) { try { if (File.Exists(t)) { NoLinks(t); File.Delete(t); } } catch {} }
-                if (!preserveBackup && File.Exists(lockPath)) File.Delete(lockPath);
+                if (!rollbackFailed && File.Exists(lockPath)) File.Delete(lockPath);
             }
         }
         public static string DetectSteam()

@@ -188,7 +188,7 @@ namespace PribeLio
             { string p = At(root, f.path); if (!File.Exists(p)) throw new Refusal("게임 파일 누락: " + f.path); string hash = Hash(p); long bytes = new FileInfo(p).Length; if (hash != f.source_sha256 || bytes != f.source_bytes) if (hash != f.target_sha256 || bytes != f.target_bytes) throw new Refusal("다른 패치 또는 알 수 없는 변경: " + f.path); h[f.path] = hash; }
             return h;
         }
-        static bool Backup(string state, string root, Manifest m)
+        static bool CheckBackup(string state, string root, Manifest m)
         {
             string p = Path.Combine(state, "backup-manifest.json"); NoLinks(p); if (!File.Exists(p)) return false;
             BackupIndex b = Json.Deserialize<BackupIndex>(File.ReadAllText(p, Encoding.UTF8));
@@ -262,7 +262,7 @@ namespace PribeLio
             Manifest m = Load(); string root = Full(gameRoot); NoLinks(root); if (!Directory.Exists(root)) throw new Refusal("게임 폴더가 없습니다.");
             if (action != "inspect" && action != "install" && action != "verify" && action != "restore") throw new Refusal("지원하지 않는 작업입니다.");
             Dictionary<string, string> guard = Guards(root, m), cur = Current(root, m);
-            string state = At(root, "MELNONEX-Memoria-KO-Backup/1.0"); bool backup = Backup(state, root, m);
+            string state = At(root, "MELNONEX-Memoria-KO-Backup/1.0"); bool backup = CheckBackup(state, root, m);
             // Only hashes are compared here, because Current already matched sizes.
             bool source = true, target = true; foreach (PatchFile f in m.files) { source &= cur[f.path] == f.source_sha256; target &= cur[f.path] == f.target_sha256; }
             Result r = new Result { action = action, game_root = root, files = 11, public_backup = backup, current = cur };
@@ -298,7 +298,7 @@ namespace PribeLio
                 }
                 // Rereads the index just written so the same checks apply as for an existing
                 // backup.
-                Backup(state, root, m); r.public_backup = true;
+                CheckBackup(state, root, m); r.public_backup = true;
                 // Returns with the lock held. The finally block still releases and deletes it.
                 if ((action == "install" && target) || (action == "restore" && source)) { r.status = "IDEMPOTENT"; r.message = "이미 해당 상태입니다. 원본 백업은 보존했습니다."; return r; }
                 Directory.CreateDirectory(tx);
